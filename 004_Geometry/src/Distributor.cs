@@ -39,7 +39,13 @@ public static class Distributor
     {
         int seats = Math.Min(iconCount, shape.CountRange.Max);
         List<Vec2> onShape = shape.PriorityPoints.Take(seats).Select(p => new Vec2(p.X, p.Y)).ToList();
-        if (shape.OutlinePoly is { Count: > 0 } outline) { onShape.AddRange(Spread(outline, seats - onShape.Count)); }
+        if (shape.OutlinePoly is { Count: > 0 } outline)
+        {
+            // Seats spread evenly along the outline; each landmark takes the place of the one nearest to it.
+            List<Vec2> spread = Spread(outline, seats);
+            foreach (Vec2 mark in onShape) { spread.Remove(spread.MinBy(v => Dist(v, mark))); }
+            onShape.AddRange(spread);
+        }
 
         int tray = iconCount - onShape.Count;
         var warn = new List<string>();
