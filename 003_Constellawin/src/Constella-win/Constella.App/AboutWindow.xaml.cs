@@ -24,11 +24,11 @@ public partial class AboutWindow : Window
         var result = await UpdateChecker.CheckAsync();
         UpdateBtn.IsEnabled = true;
         if (result == null) { UpdateStatus.Text = "Could not reach the update service."; return; }
-        if (!result.Value.newer) { UpdateStatus.Text = "You're up to date (" + UpdateChecker.CurrentVersion + ")."; return; }
-        UpdateStatus.Text = "Version " + result.Value.latest + " is available.";
-        if (MessageBox.Show(this, "Iconstellation " + result.Value.latest + " is available. Open the download page?",
+        if (!result.Value.UpdateAvailable) { UpdateStatus.Text = "You're up to date (" + UpdateChecker.CurrentVersion + ")."; return; }
+        UpdateStatus.Text = "Version " + result.Value.Version + " is available.";
+        if (MessageBox.Show(this, "Iconstellation " + result.Value.Version + " is available. Open the download page?",
             "Update available", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(result.Value.url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(result.Value.Url) { UseShellExecute = true });
     }
 
     private void OnOpenLegal(object sender, RoutedEventArgs e)
