@@ -77,16 +77,16 @@ public static class Distributor
         double step = ends ? total / (count - 1) : total / count;
         double first = ends ? 0 : step / 2;
         int seg = 0;
-        double segStart = 0;
+        double segStart = 0, len = Dist(poly[0], poly[1]);
         for (int i = 0; i < count; i++)
         {
             double s = Math.Min(first + i * step, total);
-            while (seg < poly.Count - 2 && segStart + Dist(poly[seg], poly[seg + 1]) < s)
+            while (seg < poly.Count - 2 && segStart + len < s)
             {
-                segStart += Dist(poly[seg], poly[seg + 1]);
+                segStart += len;
                 seg++;
+                len = Dist(poly[seg], poly[seg + 1]);
             }
-            double len = Dist(poly[seg], poly[seg + 1]);
             double f = len > 0 ? Math.Clamp((s - segStart) / len, 0, 1) : 0;
             result.Add(new Vec2(poly[seg].X + (poly[seg + 1].X - poly[seg].X) * f, poly[seg].Y + (poly[seg + 1].Y - poly[seg].Y) * f));
         }

@@ -30,8 +30,9 @@ internal static class LayoutStore
         List<string> history = History();
         long next = history.Count == 0 ? 1 : long.Parse(Path.GetFileNameWithoutExtension(history[^1])) + 1;
         Directory.CreateDirectory(HistoryDir);
-        File.WriteAllText(Path.Combine(HistoryDir, $"{next:D12}.json"), JsonSerializer.Serialize(snap));
-        foreach (string old in History().SkipLast(UndoDepth)) { File.Delete(old); }
+        history.Add(Path.Combine(HistoryDir, $"{next:D12}.json"));
+        File.WriteAllText(history[^1], JsonSerializer.Serialize(snap));
+        foreach (string old in history.SkipLast(UndoDepth)) { File.Delete(old); }
     }
 
     /// <summary>Saves <paramref name="snapshot"/> as the original, only if there is none.</summary>
