@@ -104,11 +104,16 @@ public class ShapeEngineTests
     public void FindDuplicate_sees_moved_and_scaled_copies_only()
     {
         ShapeTemplate ring = Sheet("ring", "M 50 0 A 50 50 0 1 1 50 100 A 50 50 0 1 1 50 0 Z");
+        ShapeTemplate square = Sheet("square", Square, Pts((10, 10), (90, 10), (90, 90), (10, 90)));
         ShapeTemplate wide = Staged("wide", 2, Pts((0, 0), (100, 0), (50, 100)));
-        var catalog = new[] { ring, wide };
+        var catalog = new[] { ring, square, wide };
+        static List<Vec2> Moved(IEnumerable<Vec2> pts) => pts.Select(p => new Vec2(40 + p.X * 3, 70 + p.Y * 3)).ToList();
 
         List<Vec2> circle = Enumerable.Range(0, 24).Select(i => new Vec2(300 + 150 * Math.Cos(i * Math.PI / 12), 200 + 150 * Math.Sin(i * Math.PI / 12))).ToList();
         Assert.Same(ring, ShapeSimilarity.FindDuplicate(circle, catalog, 9));
+        Assert.Same(square, ShapeSimilarity.FindDuplicate(Moved(Distributor.Distribute(Distributor.Resolve(square), 6).OnShape), catalog, 9));
+        Assert.Same(square, ShapeSimilarity.FindDuplicate(Moved(square.Placement.Landmarks!.Select(l => new Vec2(l.X, l.Y))), catalog, 9));
+        Assert.Null(ShapeSimilarity.FindDuplicate(new[] { new Vec2(0, 0), new Vec2(200, 0), new Vec2(100, 170) }, new[] { ring, square }, 9));
         Assert.Same(wide, ShapeSimilarity.FindDuplicate(new[] { new Vec2(40, 40), new Vec2(440, 40), new Vec2(240, 240) }, catalog, 9));
         Assert.Null(ShapeSimilarity.FindDuplicate(new[] { new Vec2(40, 40), new Vec2(240, 40), new Vec2(140, 240) }, new[] { wide }, 9));
         Assert.Null(ShapeSimilarity.FindDuplicate(Enumerable.Range(0, 10).Select(i => new Vec2(i * 30, 5)).ToList(), catalog, 9));
