@@ -29,6 +29,13 @@ public class ArrangeServiceTests
         Assert.Equal((12, 18), (result.OnShapeCount, result.TrayCount));
         Assert.Equal("18 extra icons parked aside — still one click away.", result.Warn);
 
+        // The overlap filter parks more icons than the shape lacks seats for; the warning counts them all.
+        PreviewResult filtered = ArrangeService.PreviewFor(Sheet("square", "M 10 10 H 90 V 90 H 10 Z", max: 40), Desktop(40));
+        Assert.Equal((28, 12), (filtered.OnShapeCount, filtered.TrayCount));
+        Assert.Equal("12 extra icons parked aside — still one click away.", filtered.Warn);
+        Assert.Equal("This shape wants at least 6 icons; the desktop has 3.",
+            ArrangeService.PreviewFor(Sheet("square", "M 10 10 H 90 V 90 H 10 Z", min: 6), Desktop(3)).Warn);
+
         PreviewResult cornered = ArrangeService.PreviewFor(square with { Presentation = new PresentationSpec("bottom-left") }, desktop);
         List<PreviewPoint> tray = cornered.Points.Where(p => !p.OnShape).ToList();
         Assert.All(tray, p => Assert.True(p.X < 960, $"({p.X}, {p.Y}) is not on the left"));

@@ -200,12 +200,19 @@ public static class ArrangeService
             shapePx.Add(p);
         }
 
-        List<(int X, int Y)> trayPx = PlaceTray(layout.TrayCount + dropped, shapePx, d, step, template.Presentation.TrayCorner);
+        int trayTotal = layout.TrayCount + dropped;
+        List<(int X, int Y)> trayPx = PlaceTray(trayTotal, shapePx, d, step, template.Presentation.TrayCorner);
 
         var all = new List<PreviewPoint>(shapePx.Count + trayPx.Count);
         foreach ((int X, int Y) p in shapePx) { all.Add(new PreviewPoint(p.X, p.Y, true)); }
         foreach ((int X, int Y) p in trayPx) { all.Add(new PreviewPoint(p.X, p.Y, false)); }
-        return new PreviewResult(all, shapePx.Count, layout.TrayCount + dropped, d.CanvasWidth, d.CanvasHeight, layout.Warn);
+        // The warning counts every parked icon, dropped ones too; Distributor's minimum-count note stays.
+        string warn = string.Join(" ", new[]
+        {
+            trayTotal > 0 ? $"{trayTotal} extra icon{(trayTotal > 1 ? "s" : "")} parked aside — still one click away." : "",
+            d.IconCount < seatMin ? $"This shape wants at least {seatMin} icons; the desktop has {d.IconCount}." : "",
+        }.Where(w => w.Length > 0));
+        return new PreviewResult(all, shapePx.Count, trayTotal, d.CanvasWidth, d.CanvasHeight, warn);
 
         // Bounding box of the outline (or the priority points when there is none) and the scale that fits it
         // into the work area.
