@@ -9,7 +9,7 @@ namespace Constella.App;
 /// <para>Disabled when <see cref="FeedUrl"/> is empty.</para></summary>
 internal static class UpdateChecker
 {
-    public const string FeedUrl = "https://updates.example/latest.json";
+    public static readonly string FeedUrl = Environment.GetEnvironmentVariable("ICONSTELLATION_UPDATE_FEED") ?? "https://updates.example/latest.json";
     public static bool Enabled => FeedUrl.Length > 0;
 
     /// <summary>This build's own version — no network.</summary>
