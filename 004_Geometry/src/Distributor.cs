@@ -48,10 +48,17 @@ public static class Distributor
         }
 
         int tray = iconCount - onShape.Count;
+        return new Layout(onShape, tray, Warning(tray, iconCount, shape.CountRange.Min));
+    }
+
+    /// <summary>The warning shown with a layout: how many icons are parked in the tray, and whether the desktop
+    /// has fewer icons than the shape wants.</summary>
+    public static string Warning(int trayCount, int iconCount, int minIcons)
+    {
         var warn = new List<string>();
-        if (tray > 0) { warn.Add($"{tray} extra icon{(tray > 1 ? "s" : "")} parked aside — still one click away."); }
-        if (iconCount < shape.CountRange.Min) { warn.Add($"This shape wants at least {shape.CountRange.Min} icons; the desktop has {iconCount}."); }
-        return new Layout(onShape, tray, string.Join(" ", warn));
+        if (trayCount > 0) { warn.Add($"{trayCount} extra icon{(trayCount > 1 ? "s" : "")} parked aside — still one click away."); }
+        if (iconCount < minIcons) { warn.Add($"This shape wants at least {minIcons} icons; the desktop has {iconCount}."); }
+        return string.Join(" ", warn);
     }
 
     internal static double Length(List<Vec2> poly)

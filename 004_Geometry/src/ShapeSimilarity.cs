@@ -19,12 +19,12 @@ public static class ShapeSimilarity
         foreach (ShapeTemplate template in catalog)
         {
             double score;
-            if (template.Placement is { Mode: not "staged", Outline: { } path })
+            if (template.Placement is { Mode: not "staged", Outline: not null })
             {
                 // The seats are moved and scaled with the outline, by the outline's box.
-                List<Vec2> outline = SvgPath.Flatten(path);
-                List<Vec2> seats = Normalize(Distributor.Distribute(Distributor.Resolve(template), points.Count).OnShape, outline);
-                outline = Normalize(outline);
+                ResolvedShape resolved = Distributor.Resolve(template);
+                List<Vec2> seats = Normalize(Distributor.Distribute(resolved, points.Count).OnShape, resolved.OutlinePoly!);
+                List<Vec2> outline = Normalize(resolved.OutlinePoly!);
                 score = (drawing.Sum(p => ToOutline(p, outline)) + seats.Sum(p => Nearest(p, drawing))) / (drawing.Count + seats.Count);
             }
             else

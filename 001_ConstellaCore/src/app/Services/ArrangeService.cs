@@ -206,13 +206,8 @@ public static class ArrangeService
         var all = new List<PreviewPoint>(shapePx.Count + trayPx.Count);
         foreach ((int X, int Y) p in shapePx) { all.Add(new PreviewPoint(p.X, p.Y, true)); }
         foreach ((int X, int Y) p in trayPx) { all.Add(new PreviewPoint(p.X, p.Y, false)); }
-        // The warning counts every parked icon, dropped ones too; Distributor's minimum-count note stays.
-        string warn = string.Join(" ", new[]
-        {
-            trayTotal > 0 ? $"{trayTotal} extra icon{(trayTotal > 1 ? "s" : "")} parked aside — still one click away." : "",
-            d.IconCount < seatMin ? $"This shape wants at least {seatMin} icons; the desktop has {d.IconCount}." : "",
-        }.Where(w => w.Length > 0));
-        return new PreviewResult(all, shapePx.Count, trayTotal, d.CanvasWidth, d.CanvasHeight, warn);
+        // The warning counts every parked icon, dropped ones too.
+        return new PreviewResult(all, shapePx.Count, trayTotal, d.CanvasWidth, d.CanvasHeight, Distributor.Warning(trayTotal, d.IconCount, seatMin));
 
         // Bounding box of the outline (or the priority points when there is none) and the scale that fits it
         // into the work area.
