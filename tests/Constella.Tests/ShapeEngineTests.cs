@@ -39,6 +39,8 @@ public class ShapeEngineTests
         Assert.Equal(5, cubic.Count);
         Assert.Equal(new Vec2(5, 7.5), cubic[2]);
         Assert.Equal(new Vec2(10, 0), cubic[^1]);
+        Assert.Equal(new Vec2(25, 3.75), SvgPath.Flatten("M 0 0 C 0 10 10 10 10 0 L 20 0 S 30 10 30 0", 2)[^2]);
+        Assert.Equal(new Vec2(12.5, 0), SvgPath.Flatten("M 0 0 C 0 10 10 10 10 0 T 20 0", 2)[^2]);
 
         List<Vec2> arc = SvgPath.Flatten("M 0 50 A 50 50 0 0 1 100 50");
         Assert.All(arc, p => Assert.Equal(50, Math.Sqrt((p.X - 50) * (p.X - 50) + (p.Y - 50) * (p.Y - 50)), 6));

@@ -20,6 +20,7 @@ public static class SvgPath
         int i = 0;
         double cx = 0, cy = 0, sx = 0, sy = 0;
         string cmd = "";
+        char last = ' ';
         Vec2? prevCtrl = null;
 
         bool IsCmd(string t) => t.Length == 1 && char.IsLetter(t[0]);
@@ -91,6 +92,7 @@ public static class SvgPath
             bool rel = cmd == cmd.ToLowerInvariant();
             char C = char.ToUpperInvariant(cmd[0]);
             double ox = rel ? cx : 0, oy = rel ? cy : 0;
+            if (C == 'S' && last is not ('C' or 'S') || C == 'T' && last is not ('Q' or 'T')) prevCtrl = null;
             switch (C)
             {
                 case 'M':
@@ -147,6 +149,7 @@ public static class SvgPath
                 default:
                     i++; break;
             }
+            last = C;
         }
         return pts;
     }

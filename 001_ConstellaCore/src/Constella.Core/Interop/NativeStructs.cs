@@ -18,7 +18,7 @@ internal static class ShellGuids
     public const int SWFO_NEEDDISPATCH = 0x0001;
 
     public const uint SVGIO_ALLVIEW = 2;
-    public const uint SVSI_POSITIONITEM = 0x0008;
+    public const uint SVSI_POSITIONITEM = 0x0080;
 
     public const uint FWF_AUTOARRANGE = 0x1;
     public const uint FWF_SNAPTOGRID = 0x4;
