@@ -48,7 +48,7 @@ public static class ArrangeService
     /// <summary>Finish a held move: set the final positions in one go (zero settle). Interrupted-run recovery helper.</summary>
     public static void CommitInstant(IReadOnlyList<(int X, int Y)> end)
     {
-        DesktopFolderView.SetFolderFlags(0x5, 0);
+        DesktopFolderView.SetFolderFlags(ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID, 0);
         DesktopFolderView.Move(end);
     }
 
@@ -65,7 +65,7 @@ public static class ArrangeService
     public static ArrangeOutcome Apply(ShapeTemplate template, bool animate = true)
     {
         ApplyPlan plan = PlanApply(template);
-        DesktopFolderView.SetFolderFlags(0x5, 0); // auto-arrange and snap-to-grid OFF
+        DesktopFolderView.SetFolderFlags(ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID, 0); // auto-arrange and snap-to-grid OFF
         if (animate) { DesktopFolderView.AnimatedMove(plan.Start, plan.End); }
         else { DesktopFolderView.Move(plan.End); }
         return plan.Outcome;
@@ -101,7 +101,11 @@ public static class ArrangeService
     /// saved position as mapped by <see cref="MapSnapshotToCurrent"/>.</summary>
     private static void ApplySnapshot(LayoutStore.Snapshot snap)
     {
-        if (snap.FolderFlags.HasValue) { uint s = snap.FolderFlags.Value; DesktopFolderView.SetFolderFlags(0x5, s & 0x5); }
+        if (snap.FolderFlags.HasValue)
+        {
+            uint mask = ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID;
+            DesktopFolderView.SetFolderFlags(mask, snap.FolderFlags.Value & mask);
+        }
         DesktopFolderView.Snapshot current = DesktopFolderView.Probe();
         DesktopFolderView.Move(MapSnapshotToCurrent(snap, current.Names, current.Positions));
     }
@@ -140,8 +144,8 @@ public static class ArrangeService
     }
 
     // ---- raw hooks ----
-    public static void SetSnap(bool on) => DesktopFolderView.SetFolderFlags(0x4, on ? 0x4u : 0u);
-    public static void SetAutoArrange(bool on) => DesktopFolderView.SetFolderFlags(0x1, on ? 0x1u : 0u);
+    public static void SetSnap(bool on) => DesktopFolderView.SetFolderFlags(ShellGuids.FWF_SNAPTOGRID, on ? ShellGuids.FWF_SNAPTOGRID : 0u);
+    public static void SetAutoArrange(bool on) => DesktopFolderView.SetFolderFlags(ShellGuids.FWF_AUTOARRANGE, on ? ShellGuids.FWF_AUTOARRANGE : 0u);
 
     // ---- internal layout ----
     private static DesktopInfo InfoFrom(DesktopFolderView.Snapshot snap)

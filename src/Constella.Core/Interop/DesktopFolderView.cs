@@ -21,7 +21,7 @@ internal static class DesktopFolderView
             var folder = IntPtr.Zero;
             try
             {
-                Check(view.ItemCount((uint)ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
+                Check(view.ItemCount(ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
                 Check(view.GetCurrentFolderFlags(out var flags), "GetCurrentFolderFlags");
 
                 var autoArrange = view.GetAutoArrange();
@@ -153,7 +153,7 @@ internal static class DesktopFolderView
             var folder = IntPtr.Zero;
             try
             {
-                Check(view.ItemCount((uint)ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
+                Check(view.ItemCount(ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
                 var iid = ShellNative.IID_IPersistFolder2;
                 if (view.GetFolder(ref iid, out var pObject) == 0 && pObject is IPersistFolder2 pf)
                 {
@@ -200,7 +200,7 @@ internal static class DesktopFolderView
             var view = Acquire();
             try
             {
-                Check(view.ItemCount((uint)ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
+                Check(view.ItemCount(ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
                 var n = Math.Min(count, targets.Count);
                 if (n == 0) return (object?)null;
 
@@ -241,7 +241,7 @@ internal static class DesktopFolderView
             var fv = Acquire();
             try
             {
-                Check(fv.ItemCount((uint)ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
+                Check(fv.ItemCount(ShellGuids.SVGIO_ALLVIEW, out var count), "ItemCount");
                 var n = Math.Min(count, Math.Min(start.Count, end.Count));
                 if (n == 0) return (object?)null;
 
