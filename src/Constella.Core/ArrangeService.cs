@@ -35,8 +35,8 @@ public static class ArrangeService
         if (snap.Count == 0) { throw new InvalidOperationException("No desktop icons found."); }
         PreviewResult result = BuildLayout(template, InfoFrom(snap));
         List<(double X, double Y)> starts = snap.Positions.Select(p => ((double)p.X, (double)p.Y)).ToList();
-        List<PlacedPoint> assignment = result.Points.Select(p => new PlacedPoint(p.X, p.Y, p.OnShape)).ToList();
-        List<(int X, int Y)> ends = Assignment.Greedy(starts, assignment)
+        List<PlacedPoint> targets = result.Points.Select(p => new PlacedPoint(p.X, p.Y, p.OnShape)).ToList();
+        List<(int X, int Y)> ends = Assignment.Greedy(starts, targets)
             .Select(p => ((int)Math.Round(p.X), (int)Math.Round(p.Y))).ToList();
         // Persist BEFORE the caller flips flags or moves — a crash mid-action leaves this step restorable from the
         // store (history or original).
@@ -189,9 +189,9 @@ public static class ArrangeService
         Layout layout = Distributor.Distribute(ideal, d.IconCount);
         double offX = d.WorkX + (d.WorkWidth - gw * scale) / 2.0;
         double offY = d.WorkY + (d.WorkHeight - gh * scale) / 2.0;
-        List<(int X, int Y)> onShapePx = layout.OnShape.Select(p => (V: p,
-            X: (int)Math.Round(offX + (p.X - minX) * scale),
-            Y: (int)Math.Round(offY + (p.Y - minY) * scale))).Select(t => (t.X, t.Y)).ToList();
+        List<(int X, int Y)> onShapePx = layout.OnShape.Select(p => (
+            (int)Math.Round(offX + (p.X - minX) * scale),
+            (int)Math.Round(offY + (p.Y - minY) * scale))).ToList();
         double cellW = (cell > 0 ? cell : 120) * 0.62;
         double cellH = (cell > 0 ? cell : 120) * 0.92;
 
@@ -280,8 +280,8 @@ public static class ArrangeService
                 combined.Add(new PreviewPoint(px, py, true));
             }
         }
-        int left = combined.Count;
-        int trayTotal = Math.Max(0, d.IconCount - left);
+        int onShapeCount = combined.Count;
+        int trayTotal = Math.Max(0, d.IconCount - onShapeCount);
 
         int step = d.CellPx > 0 ? (int)Math.Round(d.CellPx * 0.9) : 88;
         var shapePx = combined.Select(p => ((int)Math.Round(p.X), (int)Math.Round(p.Y))).ToList();
@@ -289,7 +289,7 @@ public static class ArrangeService
         foreach ((int X, int Y) p in PlaceTray(trayTotal, shapePx, d, step, template.Presentation.TrayCorner)) { combined.Add(new PreviewPoint(p.X, p.Y, false)); }
 
         string warn = trayTotal > 0 ? $"{trayTotal} extra icon{(trayTotal > 1 ? "s" : "")} parked aside — still one click away." : "";
-        return new PreviewResult(combined, left, trayTotal, d.CanvasWidth, d.CanvasHeight, warn);
+        return new PreviewResult(combined, onShapeCount, trayTotal, d.CanvasWidth, d.CanvasHeight, warn);
     }
 
     private static List<(int X, int Y)> PlaceTray(int count, IReadOnlyList<(int X, int Y)> shapePx, DesktopInfo d, int step, string? cornerOverride = null)
@@ -298,12 +298,12 @@ public static class ArrangeService
         // Fill the tray block in as many rows as the work-area height allows (at least two columns).
         int rows = Math.Max(1, (d.WorkHeight - step) / Math.Max(1, step));
         int cols = Math.Max(2, (count + rows - 1) / rows);
-        int rows2 = (count + cols - 1) / cols;
-        int blockW = cols * step, blockH = rows2 * step;
-        int wr = Math.Max(d.WorkX, d.WorkX + d.WorkWidth - blockW - step / 2), bb = Math.Max(d.WorkY, d.WorkY + d.WorkHeight - blockH);
+        int usedRows = (count + cols - 1) / cols;
+        int blockW = cols * step, blockH = usedRows * step;
+        int rightX = Math.Max(d.WorkX, d.WorkX + d.WorkWidth - blockW - step / 2), bottomY = Math.Max(d.WorkY, d.WorkY + d.WorkHeight - blockH);
         (string Corner, int X0, int Y0)[] corners = {
-            ("top-right", wr, d.WorkY + step / 2), ("bottom-right", wr, bb),
-            ("top-left",  d.WorkX + step / 2, d.WorkY + step / 2), ("bottom-left", d.WorkX + step / 2, bb)};
+            ("top-right", rightX, d.WorkY + step / 2), ("bottom-right", rightX, bottomY),
+            ("top-left",  d.WorkX + step / 2, d.WorkY + step / 2), ("bottom-left", d.WorkX + step / 2, bottomY)};
         // An explicit tray corner wins; otherwise the corner farthest from the shape is used.
         (string Corner, int X0, int Y0) pick = corners.FirstOrDefault(c => string.Equals(c.Corner, cornerOverride, StringComparison.OrdinalIgnoreCase));
         int X0, Y0;

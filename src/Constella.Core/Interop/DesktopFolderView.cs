@@ -284,14 +284,14 @@ internal static class DesktopFolderView
         var shell = (IShellWindows)new ShellWindowsClass();
         object windowClass = 0;
         object location = 0;
-        var hr = shell.FindWindowSW(ref windowClass, ref location,
+        var window = shell.FindWindowSW(ref windowClass, ref location,
             ShellGuids.SWC_DESKTOP, out _, ShellGuids.SWFO_NEEDDISPATCH);
         Marshal.ReleaseComObject(shell);
 
-        if (hr is null)
+        if (window is null)
             throw new InvalidOperationException("Could not reach the desktop shell view (FindWindowSW returned null).");
 
-        var provider = (IOleServiceProvider)hr;
+        var provider = (IOleServiceProvider)window;
         var sid = ShellGuids.SID_STopLevelBrowser;
         var iid = ShellGuids.IID_IShellBrowser;
         Check(provider.QueryService(ref sid, ref iid, out var pBrowser), "QueryService(IShellBrowser)");
