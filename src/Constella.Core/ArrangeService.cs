@@ -18,6 +18,9 @@ public static class ArrangeService
     public static string BackupLocation => LayoutStore.StoreLocation;
     public static int UndoDepth => LayoutStore.UndoDepth;
 
+    /// <summary>The folder flags an apply turns off and a snapshot restores: auto-arrange and snap-to-grid.</summary>
+    private const uint ArrangeFlags = ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID;
+
     // ---- live desktop status ----
     // Probing only (no SetFolderFlags / no Move).
     public static DesktopInfo ProbeDesktop() => InfoFrom(DesktopFolderView.Probe());
@@ -48,7 +51,7 @@ public static class ArrangeService
     /// <summary>Finish a held move: set the final positions in one go (zero settle). Interrupted-run recovery helper.</summary>
     public static void CommitInstant(IReadOnlyList<(int X, int Y)> end)
     {
-        DesktopFolderView.SetFolderFlags(ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID, 0);
+        DesktopFolderView.SetFolderFlags(ArrangeFlags, 0);
         DesktopFolderView.Move(end);
     }
 
@@ -65,7 +68,7 @@ public static class ArrangeService
     public static ArrangeOutcome Apply(ShapeTemplate template, bool animate = true)
     {
         ApplyPlan plan = PlanApply(template);
-        DesktopFolderView.SetFolderFlags(ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID, 0); // auto-arrange and snap-to-grid OFF
+        DesktopFolderView.SetFolderFlags(ArrangeFlags, 0); // auto-arrange and snap-to-grid OFF
         if (animate) { DesktopFolderView.AnimatedMove(plan.Start, plan.End); }
         else { DesktopFolderView.Move(plan.End); }
         return plan.Outcome;
@@ -101,11 +104,7 @@ public static class ArrangeService
     /// saved position as mapped by <see cref="MapSnapshotToCurrent"/>.</summary>
     private static void ApplySnapshot(LayoutStore.Snapshot snap)
     {
-        if (snap.FolderFlags.HasValue)
-        {
-            uint mask = ShellGuids.FWF_AUTOARRANGE | ShellGuids.FWF_SNAPTOGRID;
-            DesktopFolderView.SetFolderFlags(mask, snap.FolderFlags.Value & mask);
-        }
+        if (snap.FolderFlags.HasValue) { DesktopFolderView.SetFolderFlags(ArrangeFlags, snap.FolderFlags.Value & ArrangeFlags); }
         DesktopFolderView.Snapshot current = DesktopFolderView.Probe();
         DesktopFolderView.Move(MapSnapshotToCurrent(snap, current.Names, current.Positions));
     }
